@@ -73,6 +73,23 @@ namespace AddTorbeRioMusic.Tests
             return vegas.Project.Tracks.SelectMany(t => t.Events).ToList();
         }
 
+        /// <summary>The one event of music that the plug-in inserted.</summary>
+        public static TrackEvent Music(Vegas vegas)
+        {
+            return Events(vegas).Single(e => e.ActiveTake.Media.Comment != null);
+        }
+
+        /// <summary>Music that the plug-in inserts over a 4 s selection, then selected with no time selection.</summary>
+        public static TrackEvent TaggedMusic(Vegas vegas)
+        {
+            vegas.Transport.SelectionLength = S(4);
+            Fire(vegas);
+            vegas.Transport.SelectionLength = S(0);
+            TrackEvent music = Music(vegas);
+            music.Selected = true;
+            return music;
+        }
+
         /// <summary>Whether the WAV has sound within 10 ms after the given second.</summary>
         public static bool SoundAt(string wav, double seconds)
         {

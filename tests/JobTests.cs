@@ -51,11 +51,7 @@ namespace AddTorbeRioMusic.Tests
         public void RoundTripReplacesTaggedMusic()
         {
             Vegas vegas = NewVegas();
-            vegas.Transport.SelectionLength = S(4);
-            Fire(vegas);
-            vegas.Transport.SelectionLength = S(0);
-            TrackEvent music = Events(vegas).Single();
-            music.Selected = true;
+            TrackEvent music = TaggedMusic(vegas);
             music.Length = S(1);
             string before = music.ActiveTake.Media.FilePath;
 

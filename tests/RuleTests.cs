@@ -9,11 +9,6 @@ namespace AddTorbeRioMusic.Tests
     /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
     public class RuleTests
     {
-        static TrackEvent Music(Vegas vegas)
-        {
-            return Events(vegas).Single(e => e.ActiveTake.Media.Comment != null);
-        }
-
         /// <summary>Each source is set up with the lower ones matching too, so only precedence decides.</summary>
         [Theory]
         [InlineData("event", 3, 2)]
@@ -85,10 +80,7 @@ namespace AddTorbeRioMusic.Tests
         public void RoundTripOnlyForOneSelectedTaggedAudioEvent()
         {
             Vegas vegas = NewVegas();
-            vegas.Transport.SelectionLength = S(2);
-            Fire(vegas);
-            TrackEvent music = Music(vegas);
-            music.Selected = true;
+            TrackEvent music = TaggedMusic(vegas);
             Media tagged = music.ActiveTake.Media;
             Track video = new Track();
             vegas.Project.Tracks.Add(video);
@@ -96,6 +88,7 @@ namespace AddTorbeRioMusic.Tests
             picture.AddTake(tagged.GetAudioStreamByIndex(0));
             video.Events.Add(picture);
 
+            vegas.Transport.SelectionLength = S(2);
             Assert.StartsWith("Selection is", Fire(vegas, cancel: true).Single());    // a time selection
             vegas.Transport.SelectionLength = S(0);
             picture.Selected = true;
@@ -113,11 +106,7 @@ namespace AddTorbeRioMusic.Tests
         public void RoundTripWithNoExportShowsError()
         {
             Vegas vegas = NewVegas();
-            vegas.Transport.SelectionLength = S(2);
-            Fire(vegas);
-            vegas.Transport.SelectionLength = S(0);
-            TrackEvent music = Music(vegas);
-            music.Selected = true;
+            TrackEvent music = TaggedMusic(vegas);
             Media media = music.ActiveTake.Media;
             File.Delete(media.FilePath);    // the application has nothing to copy
 
