@@ -85,29 +85,35 @@ namespace AddTorbeRioMusic
                 m_frameRate = 30.0;
 
             string theMsg;
-            // Load binds every native entry point; if any is missing the command stops here and
-            // shows the error text instead of calling an unset delegate.
-            if( m_interface.Load(out theMsg) )
+            try
             {
-                TrackEvent dummy;
-                // The edit path needs no time selection plus exactly one selected, tagged audio
-                // event; any time selection leads to new music even when a tagged event is
-                // selected.
-                if( m_vegas.Transport.SelectionLength.Nanos == 0 && SelectedMediaIsFromSFP(m_vegas, out dummy) )
+                // Load binds every native entry point; if any is missing the command stops here and
+                // shows the error text instead of calling an unset delegate.
+                if( m_interface.Load(out theMsg) )
                 {
-                    String filePath = dummy.ActiveTake.Media.FilePath;
-                    EditMediaWithSFP(m_vegas, filePath, dummy);
+                    TrackEvent dummy;
+                    // The edit path needs no time selection plus exactly one selected, tagged audio
+                    // event; any time selection leads to new music even when a tagged event is
+                    // selected.
+                    if( m_vegas.Transport.SelectionLength.Nanos == 0 && SelectedMediaIsFromSFP(m_vegas, out dummy) )
+                    {
+                        String filePath = dummy.ActiveTake.Media.FilePath;
+                        EditMediaWithSFP(m_vegas, filePath, dummy);
+                    }
+                    else
+                        GetNewMusicFromSFP(m_vegas);
                 }
                 else
-                    GetNewMusicFromSFP(m_vegas);
+                {
+                    MessageBox.Show(theMsg);
+                }
             }
-            else
+            finally
             {
-                MessageBox.Show(theMsg);
+                // Runs on both branches, so the library is released even when Load failed partway
+                // or the run threw.
+                m_interface.Unload();
             }
-
-            // Runs on both branches, so the library is released even when Load failed partway.
-            m_interface.Unload();
         }
 
         private static double TimecodeToSeconds(Timecode inTimecode)
@@ -169,8 +175,8 @@ namespace AddTorbeRioMusic
         // editing.
         private void EditMediaWithSFP(Vegas vegas, String filePath, TrackEvent selectedEvent)
         {
-            // Groups the media replacement into one undo step; DisconnectPlugIn sits inside so it
-            // runs whether or not the launch succeeded.
+            // Groups the media replacement into one undo step; DisconnectPlugIn sits inside, in a
+            // finally, so it runs whether the launch succeeded, failed or threw.
             using (UndoBlock undo = new UndoBlock("Edit TorbeRio Music"))
             {
                 double theLength = TimecodeToSeconds(selectedEvent.Length);
@@ -178,55 +184,59 @@ namespace AddTorbeRioMusic
                 // launch order GetMusicPath keeps.
                 m_interface.InitPlugInRoundTrip(filePath, theLength, m_frameRate);
                 m_interface.ConnectPlugIn();
-
-                // When the launch reports failure nothing is shown or replaced and control goes
-                // straight to the disconnect.
-                if (m_interface.LaunchSonicfirePro())
+                try
                 {
-                    // Blocks in a modal loop until the registered window message arrives or Cancel
-                    // is clicked.
-                    ShowRoundTripDialog(filePath);
-
-                    // Only the message from the external application sets OK; after Cancel the
-                    // media stays as it was.
-                    if (SampleModule.Dialog.WasOK())
+                    // When the launch reports failure nothing is shown or replaced and control goes
+                    // straight to the disconnect.
+                    if (m_interface.LaunchSonicfirePro())
                     {
-                        Timecode oldLen = selectedEvent.ActiveTake.Media.Length;
-                        String theDest = m_interface.GetPathFromPlugIn();
-                        // A returned path equal to the original means nothing new to load; an
-                        // empty path, which also covers the 'Default' reply, goes to the error
-                        // branch below.
-                        if (theDest != filePath && theDest.Length > 0)
-                        {
-                            // Tag updated media.
-                            Media selectedMedia = selectedEvent.ActiveTake.Media;
+                        // Blocks in a modal loop until the registered window message arrives or Cancel
+                        // is clicked.
+                        ShowRoundTripDialog(filePath);
 
-                            Media newMedia = new Media(theDest);
-                            // Media reporting zero length is treated as a failed load.
-                            if (newMedia != null && newMedia.Length.Nanos > 0)
+                        // Only the message from the external application sets OK; after Cancel the
+                        // media stays as it was.
+                        if (SampleModule.Dialog.WasOK())
+                        {
+                            Timecode oldLen = selectedEvent.ActiveTake.Media.Length;
+                            String theDest = m_interface.GetPathFromPlugIn();
+                            // A returned path equal to the original means nothing new to load; an
+                            // empty path, which also covers the 'Default' reply, goes to the error
+                            // branch below.
+                            if (theDest != filePath && theDest.Length > 0)
                             {
-                                // Flag all SFP-updated media.
-                                byte[] guid = Encoding.Unicode.GetBytes(kSFPMediaTag);
-                                // Re-tags the replacement so the same event can take this edit
-                                // path again on a later run.
-                                newMedia.CustomData.SetBytes(kSFPGuid, guid);
-                                newMedia.Comment = "Imported from Sonicfire Pro";
-                                selectedMedia.ReplaceWith(newMedia);
-                                // The event takes the new media's length, so a longer or shorter
-                                // score is not held to the old duration.
-                                selectedEvent.Length = newMedia.Length; // seems necessary
+                                // Tag updated media.
+                                Media selectedMedia = selectedEvent.ActiveTake.Media;
+
+                                Media newMedia = new Media(theDest);
+                                // Media reporting zero length is treated as a failed load.
+                                if (newMedia != null && newMedia.Length.Nanos > 0)
+                                {
+                                    // Flag all SFP-updated media.
+                                    byte[] guid = Encoding.Unicode.GetBytes(kSFPMediaTag);
+                                    // Re-tags the replacement so the same event can take this edit
+                                    // path again on a later run.
+                                    newMedia.CustomData.SetBytes(kSFPGuid, guid);
+                                    newMedia.Comment = "Imported from Sonicfire Pro";
+                                    selectedMedia.ReplaceWith(newMedia);
+                                    // The event takes the new media's length, so a longer or shorter
+                                    // score is not held to the old duration.
+                                    selectedEvent.Length = newMedia.Length; // seems necessary
+                                }
+                                else
+                                {
+                                    MessageBox.Show("Error: Failed to create new Media from " + theDest);
+                                }
                             }
-                            else
-                            {
-                                MessageBox.Show("Error: Failed to create new Media from " + theDest);
-                            }
+                            else if (theDest.Length == 0)
+                                MessageBox.Show("Error: Failed to get path to music from Sonicfire Pro.");
                         }
-                        else if (theDest.Length == 0)
-                            MessageBox.Show("Error: Failed to get path to music from Sonicfire Pro.");
                     }
                 }
-
-                m_interface.DisconnectPlugIn();
+                finally
+                {
+                    m_interface.DisconnectPlugIn();
+                }
             }
         }
 
