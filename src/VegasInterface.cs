@@ -192,7 +192,7 @@ namespace AddTorbeRioMusic
         public void Unload()
         {
             // Guarded so Unload after a failed Load doesn't pass a zero handle to FreeLibrary.
-            if( m_pDll != (System.IntPtr)0 )
+            if( m_pDll != IntPtr.Zero )
                 FreeLibrary( m_pDll );
         }
 
