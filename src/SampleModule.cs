@@ -198,7 +198,6 @@ namespace AddTorbeRioMusic
                         // media stays as it was.
                         if (SampleModule.Dialog.WasOK())
                         {
-                            Timecode oldLen = selectedEvent.ActiveTake.Media.Length;
                             String theDest = m_interface.GetPathFromPlugIn();
                             // A returned path equal to the original means nothing new to load; an
                             // empty path, which also covers the 'Default' reply, goes to the error
