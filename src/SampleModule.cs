@@ -91,14 +91,14 @@ namespace AddTorbeRioMusic
                 // shows the error text instead of calling an unset delegate.
                 if( m_interface.Load(out theMsg) )
                 {
-                    TrackEvent dummy;
+                    TrackEvent selectedEvent;
                     // The edit path needs no time selection plus exactly one selected, tagged audio
                     // event; any time selection leads to new music even when a tagged event is
                     // selected.
-                    if( m_vegas.Transport.SelectionLength.Nanos == 0 && SelectedMediaIsFromSFP(m_vegas, out dummy) )
+                    if( m_vegas.Transport.SelectionLength.Nanos == 0 && SelectedMediaIsFromSFP(m_vegas, out selectedEvent) )
                     {
-                        String filePath = dummy.ActiveTake.Media.FilePath;
-                        EditMediaWithSFP(m_vegas, filePath, dummy);
+                        String filePath = selectedEvent.ActiveTake.Media.FilePath;
+                        EditMediaWithSFP(m_vegas, filePath, selectedEvent);
                     }
                     else
                         GetNewMusicFromSFP(m_vegas);
@@ -153,12 +153,12 @@ namespace AddTorbeRioMusic
             if (selectedCount == 1 && selectedEvent != null && selectedEvent.IsAudio())
             {
                 // A null result means the media was never tagged under kSFPGuid.
-                byte[] sfpGuid = selectedEvent.ActiveTake.Media.CustomData.GetBytes(kSFPGuid);
-                if (sfpGuid != null)
+                byte[] tagBytes = selectedEvent.ActiveTake.Media.CustomData.GetBytes(kSFPGuid);
+                if (tagBytes != null)
                 {
                     // Decoded as UTF-16 because both writers encode the tag with Encoding.Unicode;
                     // any other encoding would never match.
-                    String theTag = new String(Encoding.Unicode.GetChars(sfpGuid));
+                    String theTag = new String(Encoding.Unicode.GetChars(tagBytes));
                     if (theTag == this.kSFPMediaTag)
                     {
                         result = true;
@@ -212,10 +212,10 @@ namespace AddTorbeRioMusic
                                 if (newMedia != null && newMedia.Length.Nanos > 0)
                                 {
                                     // Flag all SFP-updated media.
-                                    byte[] guid = Encoding.Unicode.GetBytes(kSFPMediaTag);
+                                    byte[] tagBytes = Encoding.Unicode.GetBytes(kSFPMediaTag);
                                     // Re-tags the replacement so the same event can take this edit
                                     // path again on a later run.
-                                    newMedia.CustomData.SetBytes(kSFPGuid, guid);
+                                    newMedia.CustomData.SetBytes(kSFPGuid, tagBytes);
                                     newMedia.Comment = "Imported from Sonicfire Pro";
                                     selectedMedia.ReplaceWith(newMedia);
                                     // The event takes the new media's length, so a longer or shorter
@@ -613,10 +613,10 @@ namespace AddTorbeRioMusic
                 if (musicMedia != null && musicMedia.Length.Nanos > 0)
                 {
                     // Tag new media with custom data, so we can find it later.
-                    byte[] guid = System.Text.Encoding.Unicode.GetBytes(kSFPMediaTag);
+                    byte[] tagBytes = System.Text.Encoding.Unicode.GetBytes(kSFPMediaTag);
                     // The tag lets SelectedMediaIsFromSFP later recognise this clip and send it
                     // back for editing.
-                    musicMedia.CustomData.SetBytes(kSFPGuid, guid);
+                    musicMedia.CustomData.SetBytes(kSFPGuid, tagBytes);
 
                     musicMedia.Comment = "Imported from Sonicfire Pro";
 
